@@ -373,6 +373,23 @@ public partial class MainWindow : Window
         await CopyItemAsync(item);
     }
 
+    /// <summary>
+    /// The element itself or its nearest ancestor of type T, or null. Text elements such as a Run
+    /// are not visuals, so their logical parent is followed instead.
+    /// </summary>
+    private static T? FindVisualParent<T>(DependencyObject? element) where T : DependencyObject
+    {
+        while (element is not null)
+        {
+            if (element is T match) return match;
+            element = element is System.Windows.Media.Visual
+                ? System.Windows.Media.VisualTreeHelper.GetParent(element)
+                : LogicalTreeHelper.GetParent(element);
+        }
+
+        return null;
+    }
+
     private void ClipSelect_Click(object sender, RoutedEventArgs e) => RefreshView();
 
     private async void ClipSelect_MouseDoubleClick(object sender, MouseButtonEventArgs e)

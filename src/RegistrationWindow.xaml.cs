@@ -37,7 +37,7 @@ public partial class RegistrationWindow : Window
         MessageText.Text = "회원가입과 무료체험 라이선스를 등록하고 있습니다.";
 
         var result = await _authentication.RegisterAsync(
-            UserIdBox.Text,
+            UserIdBox.Text.Trim(),
             PasswordBox.Password,
             NameBox.Text,
             EmailBox.Text);
@@ -49,8 +49,8 @@ public partial class RegistrationWindow : Window
 
         if (result.Success)
         {
-            // The id is trimmed here, matching the trimmed value that passed the pattern check,
-            // although the untrimmed text was sent.
+            // The id is trimmed here, matching the trimmed value that passed the pattern check and
+            // was sent.
             RegisteredUserId = UserIdBox.Text.Trim();
             // Setting DialogResult closes the window; the form stays disabled because it is not
             // reused.

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace ClipFinder.Services;
@@ -33,7 +34,7 @@ internal sealed class ClientIdentity
         // An unreadable or non-GUID file falls through and is replaced with a new id, so the
         // device identity changes in that case.
         if (File.Exists(devicePath)
-            && Guid.TryParse(Encoding.UTF8.GetString(_cipher.Decrypt(File.ReadAllBytes(devicePath))), out var saved))
+            && Guid.TryParse(ReadSavedUid(devicePath), out var saved))
         {
             // Normalised to the hyphenated "D" form, e.g. 8-4-4-4-12 hex digits.
             return saved.ToString("D");
@@ -42,6 +43,21 @@ internal sealed class ClientIdentity
         var uid = Guid.NewGuid().ToString("D");
         WriteAtomic(devicePath, _cipher.Encrypt(Encoding.UTF8.GetBytes(uid)));
         return uid;
+    }
+
+    /// <summary>
+    /// A file that fails to decrypt (damaged, or written with another key) reads as empty.
+    /// </summary>
+    private string ReadSavedUid(string devicePath)
+    {
+        try
+        {
+            return Encoding.UTF8.GetString(_cipher.Decrypt(File.ReadAllBytes(devicePath)));
+        }
+        catch (CryptographicException)
+        {
+            return string.Empty;
+        }
     }
 
     /// <summary>
