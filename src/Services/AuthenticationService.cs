@@ -140,7 +140,7 @@ public sealed class AuthenticationService : IDisposable
             refreshToken = saved?.RefreshToken ?? string.Empty,
             programName = ProgramName
         });
-        _store.Clear();
+        // The Auth folder holds session.dat too, so removing it removes the saved session.
         if (Directory.Exists(_identity.RootPath))
             Directory.Delete(_identity.RootPath, true);
     }

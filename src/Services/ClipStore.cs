@@ -64,15 +64,7 @@ public sealed class ClipStore
         // The list is read now, on the caller's thread, before it can change.
         var payload = JsonSerializer.SerializeToUtf8Bytes(clips.ToList(), JsonOptions);
         var root = RootPath;
-        await _writeGate.WaitAsync();
-        try
-        {
-            await Task.Run(() => WriteHistory(root, payload));
-        }
-        finally
-        {
-            _writeGate.Release();
-        }
+        await WriteInTurnAsync(() => WriteHistory(root, payload));
     }
 
     /// <summary>
@@ -110,26 +102,34 @@ public sealed class ClipStore
         var items = clips.ToList();
         var payload = JsonSerializer.SerializeToUtf8Bytes(items, JsonOptions);
         var oldRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(RootPath));
+        await WriteInTurnAsync(() =>
+        {
+            Directory.CreateDirectory(Path.Combine(newRoot, ImageFolderName));
+            // Choosing the same folder again only rewrites the history and the setting.
+            var sameFolder = string.Equals(oldRoot, newRoot, StringComparison.OrdinalIgnoreCase);
+            foreach (var item in items)
+            {
+                var source = ImagePath(oldRoot, item);
+                if (!sameFolder && source is not null && File.Exists(source))
+                    File.Copy(source, ImagePath(newRoot, item)!, true);
+            }
+
+            WriteHistory(newRoot, payload);
+            Directory.CreateDirectory(Path.GetDirectoryName(_settingsPath)!);
+            ClientIdentity.WriteAtomic(_settingsPath, Encoding.UTF8.GetBytes(newRoot));
+            RootPath = newRoot;
+        });
+    }
+
+    /// <summary>
+    /// Runs a write off the caller's thread, one at a time through the gate.
+    /// </summary>
+    private async Task WriteInTurnAsync(Action write)
+    {
         await _writeGate.WaitAsync();
         try
         {
-            await Task.Run(() =>
-            {
-                Directory.CreateDirectory(Path.Combine(newRoot, ImageFolderName));
-                // Choosing the same folder again only rewrites the history and the setting.
-                var sameFolder = string.Equals(oldRoot, newRoot, StringComparison.OrdinalIgnoreCase);
-                foreach (var item in items)
-                {
-                    var source = ImagePath(oldRoot, item);
-                    if (!sameFolder && source is not null && File.Exists(source))
-                        File.Copy(source, ImagePath(newRoot, item)!, true);
-                }
-
-                WriteHistory(newRoot, payload);
-                Directory.CreateDirectory(Path.GetDirectoryName(_settingsPath)!);
-                ClientIdentity.WriteAtomic(_settingsPath, Encoding.UTF8.GetBytes(newRoot));
-            });
-            RootPath = newRoot;
+            await Task.Run(write);
         }
         finally
         {

@@ -17,7 +17,8 @@ internal sealed class StorageCipher
 
     public StorageCipher(string keyPath)
     {
-        if (File.Exists(keyPath) && new FileInfo(keyPath).Length == KeySize)
+        var keyFile = new FileInfo(keyPath);
+        if (keyFile.Exists && keyFile.Length == KeySize)
         {
             _key = File.ReadAllBytes(keyPath);
             return;
