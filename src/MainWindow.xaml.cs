@@ -128,11 +128,12 @@ public partial class MainWindow : Window
         if (_paused || _handlingClipboard || _internalClipboardChange) return;
         // Text takes priority: an image is read only when no Unicode text is present, so a copy
         // that carries both formats is stored as text.
-        var snapshot = WindowsClipboard.GetDataObject();
         string? text = null;
         BitmapSource? image = null;
         try
         {
+            // Opening the clipboard fails while another program holds it; the change is skipped.
+            var snapshot = WindowsClipboard.GetDataObject();
             if (snapshot?.GetDataPresent(System.Windows.DataFormats.UnicodeText) == true)
                 text = snapshot.GetData(System.Windows.DataFormats.UnicodeText) as string;
             if (text is null && snapshot?.GetDataPresent(System.Windows.DataFormats.Bitmap) == true)
@@ -182,6 +183,12 @@ public partial class MainWindow : Window
         var removed = TrimHistory();
         if (await PersistAndRefreshAsync("텍스트를 저장했습니다"))
             foreach (var endangered in removed) _store.DeleteImage(endangered);
+        else
+        {
+            // Trimmed rows go back to their place in the newest-first order, as the saved history
+            // still holds them.
+            foreach (var endangered in removed) _clips.Insert(_clips.TakeWhile(x => x.CreatedAt >= endangered.CreatedAt).Count(), endangered);
+        }
     }
 
     private async Task AddImageAsync(BitmapSource source)
@@ -193,8 +200,16 @@ public partial class MainWindow : Window
         await using var stream = new MemoryStream();
         // The image file is written before the record joins the list, so a saved history never
         // points at a file that was not written; on a failed save the else branch removes both.
-        encoder.Save(stream);
-        await _store.SaveImageAsync(item, stream.ToArray());
+        try
+        {
+            encoder.Save(stream);
+            await _store.SaveImageAsync(item, stream.ToArray());
+        }
+        catch (Exception)
+        {
+            StatusText.Text = "이미지를 저장하지 못했습니다.";
+            return;
+        }
 
         _clips.Insert(0, item);
         var removed = TrimHistory();
@@ -209,6 +224,7 @@ public partial class MainWindow : Window
             // No record references the new image if its save did not complete.
             _clips.Remove(item);
             _store.DeleteImage(item);
+            foreach (var endangered in removed) _clips.Insert(_clips.TakeWhile(x => x.CreatedAt >= endangered.CreatedAt).Count(), endangered);
         }
     }
 
@@ -421,9 +437,10 @@ public partial class MainWindow : Window
         }
         else
         {
-            // Restore the removed rows so the UI still matches the saved history.
-            foreach (var item in targets.OrderBy(x => x.CreatedAt))
-                _clips.Insert(0, item);
+            // Restore the removed rows at their place in the newest-first order, so the UI still
+            // matches the saved history and a later trim still drops the oldest.
+            foreach (var item in targets)
+                _clips.Insert(_clips.TakeWhile(x => x.CreatedAt >= item.CreatedAt).Count(), item);
         }
     }
 

@@ -40,7 +40,7 @@ public partial class RegistrationWindow : Window
             UserIdBox.Text.Trim(),
             PasswordBox.Password,
             NameBox.Text,
-            EmailBox.Text);
+            EmailBox.Text.Trim());
 
         // Both password boxes are cleared whatever the result, so a failed attempt must be retyped
         // and confirmed again.
