@@ -184,11 +184,8 @@ public partial class MainWindow : Window
         if (await PersistAndRefreshAsync("텍스트를 저장했습니다"))
             foreach (var endangered in removed) _store.DeleteImage(endangered);
         else
-        {
-            // Trimmed rows go back to their place in the newest-first order, as the saved history
-            // still holds them.
-            foreach (var endangered in removed) _clips.Insert(_clips.TakeWhile(x => x.CreatedAt >= endangered.CreatedAt).Count(), endangered);
-        }
+            // The saved history still holds the trimmed rows, so they go back into the list.
+            RestoreRows(removed);
     }
 
     private async Task AddImageAsync(BitmapSource source)
@@ -224,7 +221,7 @@ public partial class MainWindow : Window
             // No record references the new image if its save did not complete.
             _clips.Remove(item);
             _store.DeleteImage(item);
-            foreach (var endangered in removed) _clips.Insert(_clips.TakeWhile(x => x.CreatedAt >= endangered.CreatedAt).Count(), endangered);
+            RestoreRows(removed);
         }
     }
 
@@ -437,11 +434,19 @@ public partial class MainWindow : Window
         }
         else
         {
-            // Restore the removed rows at their place in the newest-first order, so the UI still
-            // matches the saved history and a later trim still drops the oldest.
-            foreach (var item in targets)
-                _clips.Insert(_clips.TakeWhile(x => x.CreatedAt >= item.CreatedAt).Count(), item);
+            // Restore the removed rows so the UI still matches the saved history.
+            RestoreRows(targets);
         }
+    }
+
+    /// <summary>
+    /// Puts rows removed before a failed save back at their place in the newest-first order, so a
+    /// later trim still drops the oldest.
+    /// </summary>
+    private void RestoreRows(IEnumerable<ClipItem> rows)
+    {
+        foreach (var row in rows)
+            _clips.Insert(_clips.TakeWhile(x => x.CreatedAt >= row.CreatedAt).Count(), row);
     }
 
     private void ClipContextMenu_Opened(object sender, RoutedEventArgs e)
