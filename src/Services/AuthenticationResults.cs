@@ -1,6 +1,4 @@
-using System.Text.Json;
 using ClipFinder.Models;
-using Microsoft.Win32;
 
 namespace ClipFinder.Services;
 
