@@ -182,7 +182,7 @@ public partial class MainWindow : Window
         // image.
         var removed = TrimHistory();
         if (await PersistAndRefreshAsync("텍스트를 저장했습니다"))
-            foreach (var endangered in removed) _store.DeleteImage(endangered);
+            foreach (var trimmed in removed) _store.DeleteImage(trimmed);
         else
             // The saved history still holds the trimmed rows, so they go back into the list.
             RestoreRows(removed);
@@ -213,8 +213,8 @@ public partial class MainWindow : Window
 
         if (await PersistAndRefreshAsync("이미지를 저장했습니다"))
         {
-            foreach (var endangered in removed)
-                _store.DeleteImage(endangered);
+            foreach (var trimmed in removed)
+                _store.DeleteImage(trimmed);
         }
         else
         {
