@@ -360,7 +360,6 @@ public partial class MainWindow : Window
         }
         catch
         {
-            _internalClipboardChange = false;
             StatusText.Text = "복사에 실패했습니다";
         }
         finally { _internalClipboardChange = false; }
